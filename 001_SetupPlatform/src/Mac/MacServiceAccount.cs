@@ -32,7 +32,7 @@ public static class MacServiceAccount
     /// Makes sure the account exists and returns its uid and gid. An existing user is left
     /// untouched; an existing group of the same name is reused as the primary group.
     /// </summary>
-    public static (int Uid, int Gid) Ensure(string name, Action<string>? log)
+    public static (int Uid, int Gid) Ensure(string name, Action<string>? log = null)
     {
         ValidateName(name);
 

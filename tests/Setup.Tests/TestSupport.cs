@@ -1,0 +1,79 @@
+using System.Diagnostics;
+
+// The tests share machine state (systemd units, ports, /etc files), so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Setup.Tests;
+
+/// <summary>Locates the repository and puts the stand-ins in stubs/ first on PATH.</summary>
+internal static class TestSupport
+{
+    public static readonly string RepoRoot = FindRepoRoot();
+
+    static TestSupport()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH") ?? string.Empty;
+        var stubs = Path.Combine(RepoRoot, "stubs", "systemd");
+        if (!path.StartsWith(stubs, StringComparison.Ordinal))
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+    }
+
+    /// <summary>Touching this runs the static constructor, so stubs/systemd is on PATH.</summary>
+    public static void UseStubs() { }
+
+    private static string FindRepoRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Setup.slnx")))
+            dir = dir.Parent;
+        return dir?.FullName ?? throw new InvalidOperationException("Setup.slnx not found above " + AppContext.BaseDirectory);
+    }
+
+    /// <summary>A fresh directory that other accounts can traverse (services run as their own user).</summary>
+    public static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "lorsalin-tests", Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(dir);
+        foreach (var d in new[] { Path.GetDirectoryName(dir)!, dir })
+            File.SetUnixFileMode(d, (UnixFileMode)0b111_101_101);
+        return dir;
+    }
+
+    public static (int Exit, string Output) Sh(string command)
+    {
+        var psi = new ProcessStartInfo("/bin/sh") { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add("-c");
+        psi.ArgumentList.Add(command);
+        using var process = Process.Start(psi)!;
+        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
+
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static void WriteExecutable(string path, string script)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, script);
+        File.SetUnixFileMode(path, (UnixFileMode)0b111_101_101);
+    }
+
+    public static bool WaitUntil(Func<bool> condition, int timeoutMs = 10000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (sw.ElapsedMilliseconds < timeoutMs)
+        {
+            if (condition()) return true;
+            Thread.Sleep(100);
+        }
+        return condition();
+    }
+}
