@@ -77,3 +77,28 @@ internal static class TestSupport
         return condition();
     }
 }
+
+/// <summary>Sample releases from stubs/make-payload.sh, and altered copies of them.</summary>
+internal static class Payloads
+{
+    /// <summary>Runs make-payload.sh into a fresh folder: {dir}/payload.zip and {dir}/store/.</summary>
+    public static string Make(string version = "v1.0.0")
+    {
+        var dir = TestSupport.TempDir();
+        var (exit, output) = TestSupport.Sh(
+            $"STUBS_BIN='{StubServer.StubsBin}' '{Path.Combine(TestSupport.RepoRoot, "stubs", "make-payload.sh")}' '{dir}' {version}");
+        Assert.True(exit == 0, output);
+        return dir;
+    }
+
+    /// <summary>Unpacks the zip, lets <paramref name="change"/> alter the tree and packs it again.</summary>
+    public static void Rewrite(string zipPath, Action<string> change)
+    {
+        var tree = zipPath + ".tree";
+        System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, tree);
+        change(tree);
+        File.Delete(zipPath);
+        System.IO.Compression.ZipFile.CreateFromDirectory(tree, zipPath);
+        Directory.Delete(tree, true);
+    }
+}

@@ -89,6 +89,24 @@ public sealed class OfflineFrameworkLoader
                 $"Offline payload extract failed: {ex.Message}", ex);
         }
 
+        return DeployExtracted(stagingRoot, installPath, instanceName, "offline", progress, ct, overwriteExisting);
+    }
+
+    /// <summary>
+    /// Deploys a payload already extracted to <paramref name="stagingRoot"/> (payload.version, the
+    /// Framework folder or NuGetPackages, and the three category folders) and removes that folder
+    /// afterwards, on success and on failure alike. <paramref name="source"/> ("offline" or
+    /// "store") is recorded in the marker and the log.
+    /// </summary>
+    internal FrameworkInstallResult DeployExtracted(
+        string stagingRoot,
+        string installPath,
+        string instanceName,
+        string source,
+        IProgress<string>? progress,
+        CancellationToken ct,
+        bool overwriteExisting = false)
+    {
         var expectedVersion = ReadPayloadVersion(stagingRoot);
         Directory.CreateDirectory(installPath);
 
@@ -110,10 +128,10 @@ public sealed class OfflineFrameworkLoader
         var backups = new List<Action>();
         try
         {
-            var existingFramework = Path.Combine(currentRoot, "Framework", expectedVersion);
+            var existingFramework = nugetsTarget;
             // A reinstall of the same version aborts unless overwriteExisting is set. The throw is
             // inside the try, so the staging folder is still removed.
-            if (Directory.Exists(existingFramework))
+            if (currentVersion == expectedVersion && Directory.Exists(existingFramework))
             {
                 if (overwriteExisting)
                 {
@@ -284,15 +302,15 @@ public sealed class OfflineFrameworkLoader
                 {
                     Version = expectedVersion,
                     InstalledAt = DateTimeOffset.UtcNow,
-                    Source = "offline-installed",
+                    Source = source + "-installed",
                     Categories = Array.ConvertAll(Categories, c => c.ToString()),
                     PreviousVersion = currentVersion,
                     InstanceName = instanceName,
                 }, SetupJsonOptions.Indented));
 
             progress?.Report(currentVersion == null
-                ? "Framework installed (offline): " + expectedVersion
-                : "Framework updated (offline): " + currentVersion + " → " + expectedVersion);
+                ? "Framework installed (" + source + "): " + expectedVersion
+                : "Framework updated (" + source + "): " + currentVersion + " → " + expectedVersion);
 
             InstallSwapHelper.TryDeleteDirectory(stagingRoot);
 
