@@ -102,3 +102,36 @@ internal static class Payloads
         Directory.Delete(tree, true);
     }
 }
+
+/// <summary>
+/// Undoes what an install leaves on the machine: the instance's units and their processes, and the
+/// service account and polkit rule when the test created them.
+/// </summary>
+internal sealed class InstallCleanup : IDisposable
+{
+    private const string PolkitRule = "/etc/polkit-1/rules.d/49-lorsalin.rules";
+    private readonly bool _userExisted = TestSupport.Sh("getent passwd lorsalin").Exit == 0;
+    private readonly bool _ruleExisted = File.Exists(PolkitRule);
+
+    public InstallCleanup()
+    {
+        TestSupport.UseStubs();
+        InstallDir = TestSupport.TempDir();
+    }
+
+    public string Title { get; } = "T" + Guid.NewGuid().ToString("N")[..8];
+
+    public string InstallDir { get; }
+
+    public static string[] Units(string title) =>
+        Directory.GetFiles("/etc/systemd/system", $"Lorsalin.{title}.*.service").Select(Path.GetFileName).OfType<string>().ToArray();
+
+    public void Dispose()
+    {
+        foreach (var unit in Units(Title))
+            TestSupport.Sh($"systemctl stop {unit}; rm -f /etc/systemd/system/{unit}");
+        if (!_userExisted) TestSupport.Sh("userdel -r lorsalin");
+        if (!_ruleExisted && File.Exists(PolkitRule)) File.Delete(PolkitRule);
+        Directory.Delete(InstallDir, true);
+    }
+}
