@@ -59,6 +59,16 @@ internal static class TestSupport
         return port;
     }
 
+    /// <summary>Distinct free ports, all held at once while they are picked.</summary>
+    public static int[] FreePorts(int count)
+    {
+        var listeners = Enumerable.Range(0, count).Select(_ => new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0)).ToList();
+        listeners.ForEach(l => l.Start());
+        var ports = listeners.Select(l => ((System.Net.IPEndPoint)l.LocalEndpoint).Port).ToArray();
+        listeners.ForEach(l => l.Stop());
+        return ports;
+    }
+
     public static void WriteExecutable(string path, string script)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

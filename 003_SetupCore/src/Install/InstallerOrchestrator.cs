@@ -29,7 +29,11 @@ public sealed class InstallerOrchestrator
     /// True when the management console answered. Errors propagate, a
     /// <see cref="Errors.FrameworkAlreadyInstalledException"/> among them.
     /// </summary>
-    public async Task<bool> RunAsync(InstallationOptions options, IProgress<string>? progress, CancellationToken ct)
+    public Task<bool> RunAsync(InstallationOptions options, IProgress<string>? progress, CancellationToken ct) =>
+        // The steps block on extraction and service commands, so they run off the caller's (UI) thread.
+        Task.Run(() => RunStepsAsync(options, progress, ct), ct);
+
+    private static async Task<bool> RunStepsAsync(InstallationOptions options, IProgress<string>? progress, CancellationToken ct)
     {
         var title = options.InstanceName;
         var sanitized = ServiceNameHelper.SanitizeWindowsServiceName(title);

@@ -17,14 +17,16 @@ public class InstallFlowTests : IDisposable
         Directory.Delete(_release, true);
     }
 
+    private readonly int[] _ports = TestSupport.FreePorts(3);
+
     private InstallationOptions Options(string payload) => new()
     {
         InstallDir = _machine.InstallDir,
         InstanceName = _machine.Title,
         IsMainInstance = true,
-        AppPort = TestSupport.FreePort(),
-        WorkflowPort = TestSupport.FreePort(),
-        MgmtPort = TestSupport.FreePort(),
+        AppPort = _ports[0],
+        WorkflowPort = _ports[1],
+        MgmtPort = _ports[2],
         Environment = "Production",
         TimeZoneId = "Europe/Istanbul",
         Locale = "tr-TR",
