@@ -13,12 +13,6 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
 {
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(5);
 
-    private static readonly JsonSerializerOptions ReadOptions = new()
-    {
-        PropertyNameCaseInsensitive = true,
-        TypeInfoResolver = SetupJsonContext.Default,
-    };
-
     public MainProbeResult Probe(string url)
     {
         var entered = (url ?? string.Empty).Trim().TrimEnd('/');
@@ -42,7 +36,7 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
         FederationIdentityResponse? identity;
         try
         {
-            identity = JsonSerializer.Deserialize<FederationIdentityResponse>(body, ReadOptions);
+            identity = JsonSerializer.Deserialize<FederationIdentityResponse>(body, SetupJsonOptions.CaseInsensitive);
         }
         catch (JsonException)
         {
@@ -60,7 +54,7 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
             try
             {
                 var services = JsonSerializer.Deserialize<List<FederationServiceInfo>>(
-                    http.GetStringAsync(entered + "/api/federation/services").GetAwaiter().GetResult(), ReadOptions);
+                    http.GetStringAsync(entered + "/api/federation/services").GetAwaiter().GetResult(), SetupJsonOptions.CaseInsensitive);
                 var app = services?.FirstOrDefault(s => string.Equals(s.Role, "ApplicationService", StringComparison.OrdinalIgnoreCase));
                 if (app is null || string.IsNullOrWhiteSpace(app.Url))
                     return Fail("MAIN_URL_NOT_LORSALIN", $"{entered} lists no ApplicationService among its federation services.");

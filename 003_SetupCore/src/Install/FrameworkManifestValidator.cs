@@ -8,12 +8,6 @@ namespace Setup.Core.Install;
 /// <summary>Reads a framework manifest.json and refuses one that cannot be trusted to install from.</summary>
 internal static class FrameworkManifestValidator
 {
-    private static readonly JsonSerializerOptions ReadOptions = new()
-    {
-        PropertyNameCaseInsensitive = true,
-        TypeInfoResolver = SetupJsonContext.Default,
-    };
-
     /// <summary>
     /// ManifestInvalid for unreadable JSON, a version below <paramref name="minimumVersion"/>, or a
     /// package without Id, Version or Sha256; Sha256Mismatch when <paramref name="expectedSha256"/>
@@ -46,7 +40,7 @@ internal static class FrameworkManifestValidator
         FrameworkPackageManifest? manifest;
         try
         {
-            manifest = JsonSerializer.Deserialize<FrameworkPackageManifest>(bytes, ReadOptions);
+            manifest = JsonSerializer.Deserialize<FrameworkPackageManifest>(bytes, SetupJsonOptions.CaseInsensitive);
         }
         catch (JsonException ex)
         {

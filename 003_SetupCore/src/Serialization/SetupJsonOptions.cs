@@ -11,4 +11,11 @@ public static class SetupJsonOptions
         WriteIndented = true,
         TypeInfoResolver = SetupJsonContext.Default,
     };
+
+    /// <summary>For files and answers whose property names may come in any case (manifests, federation JSON).</summary>
+    internal static readonly JsonSerializerOptions CaseInsensitive = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        TypeInfoResolver = SetupJsonContext.Default,
+    };
 }
