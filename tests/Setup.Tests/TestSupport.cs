@@ -139,7 +139,8 @@ internal sealed class InstallCleanup : IDisposable
     public void Dispose()
     {
         foreach (var unit in Units(Title))
-            TestSupport.Sh($"systemctl stop {unit}; rm -f /etc/systemd/system/{unit}");
+            TestSupport.Sh($"systemctl disable --now {unit}; rm -f /etc/systemd/system/{unit}");
+        TestSupport.Sh($"rm -f /run/lorsalin-systemctl/Lorsalin.{Title}.*");
         if (!_userExisted) TestSupport.Sh("userdel -r lorsalin");
         if (!_ruleExisted && File.Exists(PolkitRule)) File.Delete(PolkitRule);
         Directory.Delete(InstallDir, true);

@@ -64,7 +64,7 @@ public class NginxConfigWriterTests
         finally
         {
             upstream.Stop();
-            TestSupport.Sh($"rm -f /etc/nginx/sites-enabled/{site}.conf /etc/nginx/sites-available/{site}.conf; systemctl stop nginx");
+            TestSupport.Sh($"rm -f /etc/nginx/sites-enabled/{site}.conf /etc/nginx/sites-available/{site}.conf; systemctl disable --now nginx");
             Directory.Delete(certDir, true);
         }
     }

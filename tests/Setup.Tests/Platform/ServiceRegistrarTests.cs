@@ -47,7 +47,7 @@ public class ServiceRegistrarTests
         }
         finally
         {
-            TestSupport.Sh($"systemctl stop {name}; rm -f /etc/systemd/system/{name}.service");
+            TestSupport.Sh($"systemctl stop {name}; rm -f /etc/systemd/system/{name}.service /run/lorsalin-systemctl/{name}.service.*");
             Directory.Delete(dir, true);
         }
     }
