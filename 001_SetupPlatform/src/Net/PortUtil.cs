@@ -140,12 +140,7 @@ public static class PortUtil
     {
         try
         {
-            var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
-            foreach (var arg in args) psi.ArgumentList.Add(arg);
-            using var process = Process.Start(psi)!;
-            var output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit(10000);
-            return output;
+            return Mac.MacCommand.Run(file, args, 10000).StdOut;
         }
         catch (Exception)
         {
