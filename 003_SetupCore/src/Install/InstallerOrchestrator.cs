@@ -59,11 +59,14 @@ public sealed class InstallerOrchestrator
         var registrar = new ServiceRegistrar(progress);
         var services = new List<InstallManifestService>();
         var environment = BuildEnvironment(options);
+        var appDir = Path.Combine(options.InstallDir, "Services", "Application Service");
+        var workflowDir = Path.Combine(options.InstallDir, "Services", "Workflow Service");
+        var webDir = Path.Combine(options.InstallDir, "Web");
         foreach (var (role, port, dir) in new[]
                  {
-                     ("ApplicationService", options.AppPort, Path.Combine(options.InstallDir, "Services", "Application Service")),
-                     ("WorkflowService", options.WorkflowPort, Path.Combine(options.InstallDir, "Services", "Workflow Service")),
-                     ("Web", options.MgmtPort, Path.Combine(options.InstallDir, "Web")),
+                     ("ApplicationService", options.AppPort, appDir),
+                     ("WorkflowService", options.WorkflowPort, workflowDir),
+                     ("Web", options.MgmtPort, webDir),
                  })
         {
             ct.ThrowIfCancellationRequested();
@@ -109,9 +112,9 @@ public sealed class InstallerOrchestrator
             Paths = new InstallManifestPaths
             {
                 VersionRoot = Path.Combine(instanceRoot, "Version"),
-                ApplicationService = Path.Combine(options.InstallDir, "Services", "Application Service"),
-                WorkflowService = Path.Combine(options.InstallDir, "Services", "Workflow Service"),
-                Web = Path.Combine(options.InstallDir, "Web"),
+                ApplicationService = appDir,
+                WorkflowService = workflowDir,
+                Web = webDir,
             },
             Environment = options.Environment,
             Edition = string.IsNullOrWhiteSpace(options.LicenseKey) ? "Community" : string.Empty,
