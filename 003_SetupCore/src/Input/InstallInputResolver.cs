@@ -68,7 +68,7 @@ public static class InstallInputResolver
             found.Add(new InstallInputError(field, "MAIN_URL_REQUIRED", "A secondary installation needs the MAIN instance URL."));
             return;
         }
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        if (!MainInstanceProbe.TryParseHttpUrl(url, out _))
         {
             found.Add(new InstallInputError(field, "MAIN_URL_INVALID", $"'{url}' is not an absolute http(s) URL."));
             return;

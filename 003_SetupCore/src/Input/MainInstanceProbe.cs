@@ -16,7 +16,7 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
     public MainProbeResult Probe(string url)
     {
         var entered = (url ?? string.Empty).Trim().TrimEnd('/');
-        if (!Uri.TryCreate(entered, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
+        if (!TryParseHttpUrl(entered, out var uri))
             return Fail("MAIN_URL_INVALID", $"'{url}' is not an absolute http(s) URL.");
 
         using var http = new HttpClient { Timeout = RequestTimeout };
@@ -74,6 +74,10 @@ public sealed class MainInstanceProbe : IMainInstanceProbe
             FrameworkVersion = identity.FrameworkVersion,
         };
     }
+
+    /// <summary>True for an absolute http or https URL, the only shape a MAIN URL may take.</summary>
+    internal static bool TryParseHttpUrl(string url, out Uri uri) =>
+        Uri.TryCreate(url, UriKind.Absolute, out uri!) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
 
     private static MainProbeResult Fail(string code, string detail) =>
         new() { Ok = false, FailureCode = code, FailureDetail = detail };
