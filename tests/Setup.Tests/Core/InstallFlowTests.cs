@@ -97,6 +97,9 @@ public class InstallFlowTests : IDisposable
     {
         var options = Options(Path.Combine(_release, "payload.zip"));
         Assert.True(await new InstallerOrchestrator().RunAsync(options, null, default));
+        // A dotted neighbour's service ("{title}.Two") is not this instance's.
+        var neighbour = $"Lorsalin.{_machine.Title}.Two.ApplicationService.service";
+        File.WriteAllText(Path.Combine("/etc/systemd/system", neighbour), "[Service]\nExecStart=/bin/true\n");
 
         var found = ExistingInstallProbe.Detect(_machine.InstallDir, _machine.Title);
         Assert.NotNull(found);
@@ -107,8 +110,9 @@ public class InstallFlowTests : IDisposable
 
         // Keep files: only the services go.
         await new InstanceUninstaller().UninstallAsync(_machine.Title, _machine.InstallDir, false, null, default);
-        Assert.Empty(InstallCleanup.Units(_machine.Title));
+        Assert.Equal(new[] { neighbour }, InstallCleanup.Units(_machine.Title));
         Assert.False(InstanceUninstaller.IsInstalled(_machine.Title));
+        File.Delete(Path.Combine("/etc/systemd/system", neighbour));
         Assert.False(StubServer.IsListening(options.MgmtPort));
         var instanceDirs = InstanceUninstaller.ResolveInstanceDirs(_machine.InstallDir, _machine.Title);
         Assert.Single(instanceDirs);
