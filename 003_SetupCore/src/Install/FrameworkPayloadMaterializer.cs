@@ -41,7 +41,7 @@ internal static class FrameworkPayloadMaterializer
             var zipEntry = archive.Entries.FirstOrDefault(e => string.Equals(e.FullName, source, StringComparison.OrdinalIgnoreCase))
                 ?? throw new InstallationAbortedException(SetupErrorCode.ManifestInvalid,
                     $"Recipe entry '{entry.Target}': {Path.GetFileName(package)} has no '{entry.Source}'.");
-            var target = Zip.Extractor.ResolveInside(binariesDir, entry.Target);
+            var target = Path.Combine(binariesDir, entry.Target);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             zipEntry.ExtractToFile(target, overwrite: true);
         }
