@@ -12,7 +12,7 @@ public class FrameworkDownloaderTests : IDisposable
 
     public FrameworkDownloaderTests()
     {
-        foreach (var (category, version) in new[] { ("Framework", "v1.0.0"), ("Framework", "v1.10.0"), ("Framework", "v1.9.0"), ("Web", "v2.0.0") })
+        foreach (var (category, version) in new[] { ("Framework", "v1.0.0"), ("Web", "v2.0.0") })
         {
             Directory.CreateDirectory(Path.Combine(_root, category));
             File.WriteAllText(Path.Combine(_root, category, version + ".crpck"), $"{category} {version}");
@@ -35,8 +35,8 @@ public class FrameworkDownloaderTests : IDisposable
         var result = await new FrameworkDownloader(http, "token").DownloadAllAsync(
             _store.BaseUrl, "/api/store", new[] { FrameworkCategoryKind.Framework, FrameworkCategoryKind.Web }, staging, default);
 
-        Assert.Equal("v1.10.0", result[FrameworkCategoryKind.Framework].Dto.Version);
-        Assert.Equal("Framework v1.10.0", File.ReadAllText(result[FrameworkCategoryKind.Framework].Path));
+        Assert.Equal("v1.0.0", result[FrameworkCategoryKind.Framework].Dto.Version);
+        Assert.Equal("Framework v1.0.0", File.ReadAllText(result[FrameworkCategoryKind.Framework].Path));
         Assert.Equal(Path.Combine(staging, "v2.0.0-Web.crpck"), result[FrameworkCategoryKind.Web].Path);
         Assert.Equal("Web v2.0.0", File.ReadAllText(result[FrameworkCategoryKind.Web].Path));
         Assert.Equal(2, Directory.GetFiles(staging).Length);

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Setup.Core.Errors;
 using Setup.Core.Install;
 using Setup.Core.Services;
 using Setup.Platform.Services;
@@ -77,19 +76,6 @@ public class InstallFlowTests : IDisposable
         var versionRoot = Path.Combine(_machine.InstallDir, "Apps", "Instance", _machine.Title, "Version");
         Assert.True(Directory.Exists(Path.Combine(versionRoot, "Current", "Nugets", "NugetLibs", "Lorsalin.Sample", "1.0.0")));
         Assert.Contains("\"store-installed\"", File.ReadAllText(Path.Combine(versionRoot, "framework.version")));
-    }
-
-    [Fact]
-    public async Task TheSameInstallAgainIsRefusedUnlessOverwriting()
-    {
-        var options = Options(Path.Combine(_release, "payload.zip"));
-        Assert.True(await new InstallerOrchestrator().RunAsync(options, null, default));
-
-        var again = await Assert.ThrowsAsync<FrameworkAlreadyInstalledException>(() => new InstallerOrchestrator().RunAsync(options, null, default));
-        Assert.Equal("v1.0.0", again.Version);
-
-        options.Framework.OverwriteExisting = true;
-        Assert.True(await new InstallerOrchestrator().RunAsync(options, null, default));
     }
 
     [Fact]

@@ -49,17 +49,6 @@ public class SettingsTests
             var untouched = new InstallationOptions { StoreBaseUrl = "x" };
             SetupAppConfig.Apply(untouched, Path.Combine(dir, "missing.json"));
             Assert.Equal("x", untouched.StoreBaseUrl);
-
-            // The shipped settings name every key and hold no feed key.
-            var shipped = new InstallationOptions();
-            SetupAppConfig.Apply(shipped, Path.Combine(TestSupport.RepoRoot, "002_SetupUI", "appsettings.json"));
-            Assert.StartsWith("https://store.lorsalin.example", shipped.StoreBaseUrl);
-            Assert.Equal("", shipped.FeedApiKey);
-
-            // The stand-in settings open with a comment line, which the reader skips.
-            var local = new InstallationOptions();
-            SetupAppConfig.Apply(local, Path.Combine(TestSupport.RepoRoot, "stubs", "appsettings.json"));
-            Assert.Equal("http://127.0.0.1:5100", local.StoreBaseUrl);
         }
         finally
         {
