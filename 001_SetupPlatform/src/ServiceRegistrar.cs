@@ -181,8 +181,12 @@ namespace Setup.Platform
 			{
 				Stop(serviceName);
 				// sc.exe stop returns once the stop is requested rather than once the service has
-				// stopped, so the two-second pause gives it time before start is sent.
-				Thread.Sleep(2000);
+				// stopped, so start is sent only when the service reports Stopped (a start while the
+				// stop is pending would answer 1056 and pass as success).
+				using (var controller = new ServiceController(serviceName))
+				{
+					controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(DefaultHostStopTimeoutSeconds));
+				}
 				Start(serviceName);
 			}
 			else if (OperatingSystem.IsMacOS())

@@ -180,8 +180,11 @@ public sealed class IisSiteConfigurator
             psi.ArgumentList.Add(arg);
         using var proc = System.Diagnostics.Process.Start(psi)
                          ?? throw new InvalidOperationException("Failed to start " + file + ".");
+        // Standard error drains alongside, so a child that fills it cannot block while standard
+        // output is read to its end.
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         var stdout = proc.StandardOutput.ReadToEnd();
-        var stderr = proc.StandardError.ReadToEnd();
+        var stderr = stderrTask.Result;
         proc.WaitForExit();
         return (proc.ExitCode, stdout, stderr);
     }

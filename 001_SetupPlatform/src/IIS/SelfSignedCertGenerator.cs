@@ -43,8 +43,11 @@ public sealed class SelfSignedCertGenerator
 
         using var proc = System.Diagnostics.Process.Start(psi)
                          ?? throw new InvalidOperationException("Failed to start powershell.exe for self-signed cert.");
+        // Standard error drains alongside, so a child that fills it cannot block while standard
+        // output is read to its end.
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         var stdout = proc.StandardOutput.ReadToEnd();
-        var stderr = proc.StandardError.ReadToEnd();
+        var stderr = stderrTask.Result;
         proc.WaitForExit();
         // A nonzero exit throws with stderr in the message, so no thumbprint is returned.
         if (proc.ExitCode != 0)

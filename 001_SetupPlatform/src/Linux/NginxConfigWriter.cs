@@ -62,6 +62,8 @@ public sealed class NginxConfigWriter
         if (OperatingSystem.IsMacOS())
             Directory.CreateDirectory(nginx.LogDirectory);
 
+        // The site's earlier config, put back when the new one fails nginx's test.
+        string? previousConf = File.Exists(confPath) ? File.ReadAllText(confPath) : null;
         File.WriteAllText(confPath, siteBlock);
 
         if (enabledDir != null)
@@ -76,7 +78,7 @@ public sealed class NginxConfigWriter
 
         if (OperatingSystem.IsMacOS())
         {
-            RunShell(nginx.TestArgs);
+            TestOrRollBack(nginx.TestArgs, confPath, previousConf, enabledDir);
             try
             {
                 RunShell(nginx.ReloadArgs);
@@ -97,7 +99,7 @@ public sealed class NginxConfigWriter
             return;
         }
 
-        RunShell(nginx.TestArgs);
+        TestOrRollBack(nginx.TestArgs, confPath, previousConf, enabledDir);
         try
         {
             RunShell(nginx.ReloadArgs);
@@ -185,6 +187,33 @@ public sealed class NginxConfigWriter
         sb.AppendLine("    }");
     }
 
+    /// <summary>
+    /// Runs nginx's syntax test. A site that fails it is taken back out before the error goes on
+    /// (its earlier config written back, or a new site's config and link removed), so the other
+    /// sites still reload and restart.
+    /// </summary>
+    private static void TestOrRollBack(string testArgs, string confPath, string? previousConf, string? enabledDir)
+    {
+        try
+        {
+            RunShell(testArgs);
+        }
+        catch (InvalidOperationException)
+        {
+            if (previousConf != null)
+            {
+                File.WriteAllText(confPath, previousConf);
+            }
+            else
+            {
+                File.Delete(confPath);
+                if (enabledDir != null)
+                    File.Delete(Path.Combine(enabledDir, Path.GetFileName(confPath)));
+            }
+            throw;
+        }
+    }
+
     private static void TryRunCertbot(NginxSiteSpec spec)
     {
         if (OperatingSystem.IsWindows())
@@ -243,8 +272,11 @@ public sealed class NginxConfigWriter
         psi.ArgumentList.Add(cmd);
         using var proc = System.Diagnostics.Process.Start(psi)
             ?? throw new InvalidOperationException($"Failed to start /bin/sh for '{cmd}'");
+        // Standard error drains alongside, so a child that fills it cannot block while standard
+        // output is read to its end.
+        var stderrTask = proc.StandardError.ReadToEndAsync();
         string stdout = proc.StandardOutput.ReadToEnd();
-        string stderr = proc.StandardError.ReadToEnd();
+        string stderr = stderrTask.Result;
         proc.WaitForExit();
         return (proc.ExitCode, stdout, stderr);
     }

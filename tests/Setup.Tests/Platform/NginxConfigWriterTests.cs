@@ -60,11 +60,21 @@ public class NginxConfigWriterTests
             Assert.Contains("listen 443 ssl;", conf);
             Assert.Contains($"ssl_certificate     {certPath};", conf);
             Assert.Contains("return 301 https://$host$request_uri;", conf);
+
+            // A site that fails nginx's test is taken back out: the earlier config returns, a new one goes.
+            var missingLog = Path.Combine(certDir, "no-such-dir", "access.log");
+            Assert.Throws<InvalidOperationException>(() => new NginxConfigWriter().CreateOrUpdate(new NginxConfigWriter.NginxSiteSpec(
+                site, "_", listenPort, "127.0.0.1", upstreamPort, AccessLogPath: missingLog)));
+            Assert.Equal(conf, File.ReadAllText($"/etc/nginx/sites-available/{site}.conf"));
+            Assert.Throws<InvalidOperationException>(() => new NginxConfigWriter().CreateOrUpdate(new NginxConfigWriter.NginxSiteSpec(
+                site + "-new", "_", TestSupport.FreePort(), "127.0.0.1", upstreamPort, AccessLogPath: missingLog)));
+            Assert.NotEqual(0, TestSupport.Sh($"ls /etc/nginx/sites-*/{site}-new.conf").Exit);
+            Assert.Equal(0, TestSupport.Sh("nginx -t").Exit);
         }
         finally
         {
             upstream.Stop();
-            TestSupport.Sh($"rm -f /etc/nginx/sites-enabled/{site}.conf /etc/nginx/sites-available/{site}.conf; systemctl disable --now nginx");
+            TestSupport.Sh($"rm -f /etc/nginx/sites-*/{site}.conf /etc/nginx/sites-*/{site}-new.conf; systemctl disable --now nginx");
             Directory.Delete(certDir, true);
         }
     }
