@@ -700,6 +700,9 @@ public sealed partial class MainWindow : Window
         _next3.IsEnabled = true;
         _mainProbeRunning = false;
 
+        // A URL edited while the probe ran is not the one verified; Next probes it afresh.
+        if ((_mainUrl.Text ?? string.Empty).Trim().TrimEnd('/') != entered) return;
+
         if (!result.Ok)
         {
             _mainUrl.BorderBrush = Avalonia.Media.Brushes.Red;
@@ -997,6 +1000,9 @@ public sealed partial class MainWindow : Window
                 $"{existing.InstallPath}\n\n" +
                 "What would you like to do?",
                 new[] { "Overwrite & Reinstall", "Choose another directory", "Cancel" });
+            // Install comes back whatever the answer, so a cancelled choice can be retried; a
+            // re-run disables it again.
+            if (installBtn is not null) installBtn.IsEnabled = true;
             switch (choice)
             {
                 case "Overwrite & Reinstall":

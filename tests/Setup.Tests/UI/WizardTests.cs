@@ -236,15 +236,19 @@ public class WizardTests
             Assert.True(first.Get<Button>("CloseBtn").IsVisible);
             Assert.False(first.Get<Button>("InstallBtn").IsVisible || first.Get<Button>("Back4").IsVisible || first.Get<Button>("Cancel4").IsVisible);
 
-            using var answers = new DialogAnswers("Remove & reinstall", "Keep files", "Overwrite & Reinstall");
+            using var answers = new DialogAnswers("Remove & reinstall", "Keep files", "Cancel", "Remove & reinstall", "Keep files", "Overwrite & Reinstall");
             var again = Wizard.Open();
             again.ToSettings();
             again.Settings(machine.InstallDir, machine.Title, true, ports);
             Assert.Contains("already installed", again.Text("InstanceValidation"));
             again.Click("Next3");
             again.Click("InstallBtn");
+            Assert.True(await Wizard.WaitFor(() => again.Text("Status") == "Installation cancelled", 90000), again.Text("Status"));
+            Assert.True(again.Get<Button>("InstallBtn").IsEnabled);
+            again.Click("InstallBtn");
             Assert.True(await Wizard.WaitFor(() => again.Text("Status").StartsWith("Installation successful"), 90000), again.Text("Status"));
-            Assert.Equal(new[] { "Instance already installed", "Delete files?", "Framework already installed" }, answers.Titles);
+            var titles = new[] { "Instance already installed", "Delete files?", "Framework already installed" };
+            Assert.Equal(titles.Concat(titles), answers.Titles);
             Assert.Equal(3, InstallCleanup.Units(machine.Title).Length);
         }
         finally
