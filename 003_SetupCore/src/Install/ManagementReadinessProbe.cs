@@ -85,8 +85,8 @@ public sealed class ManagementReadinessProbe
 
             // Counted before the request, so failed and timed-out attempts are included.
             attempts++;
-            // Only connect failures and per-request timeouts are absorbed here. Any other
-            // HttpRequestException, or cancellation through ct, leaves the method.
+            // Failed requests (a refused connection, a dropped or malformed answer) and
+            // per-request timeouts are absorbed here. Only cancellation through ct leaves the method.
             try
             {
                 using var response = await http.GetAsync(url, ct).ConfigureAwait(false);
@@ -109,9 +109,10 @@ public sealed class ManagementReadinessProbe
                     return new ReadinessResult(Ready: true, LastError: null, Attempts: attempts, Elapsed: sw.Elapsed);
                 }
             }
-            catch (HttpRequestException ex) when (IsConnectFailure(ex))
+            catch (HttpRequestException ex)
             {
-                // Not listening yet is the normal state while the agent boots.
+                // Not listening yet, or dropping a connection while it restarts, is the normal
+                // state while the agent boots.
                 lastError = Describe(ex);
             }
             catch (TaskCanceledException) when (!ct.IsCancellationRequested)
@@ -145,23 +146,6 @@ public sealed class ManagementReadinessProbe
         // Case-insensitive, so a page above the size threshold that contains this sentence is
         // still treated as the stub.
         return body.Contains("Application service pending", StringComparison.OrdinalIgnoreCase);
-    }
-
-    /// <summary>
-    /// True when a SocketException sits anywhere in the cause chain, i.e. the
-    /// connection itself failed rather than the peer answering.
-    /// Walks the cause chain because HttpClient wraps the SocketException.
-    /// </summary>
-    private static bool IsConnectFailure(Exception ex)
-    {
-        for (Exception? cur = ex; cur != null; cur = cur.InnerException)
-        {
-            if (cur is SocketException)
-                return true;
-            if (cur.InnerException is null)
-                break;
-        }
-        return false;
     }
 
     /// <summary>

@@ -83,7 +83,8 @@ public sealed class OfflineFrameworkLoader
         catch (Exception ex)
         {
             // Any extraction error becomes ManifestInvalid, with the original kept as the inner
-            // exception.
+            // exception, once the partly filled staging folder is removed.
+            InstallSwapHelper.TryDeleteDirectory(stagingRoot);
             throw new InstallationAbortedException(
                 SetupErrorCode.ManifestInvalid,
                 $"Offline payload extract failed: {ex.Message}", ex);
@@ -108,7 +109,6 @@ public sealed class OfflineFrameworkLoader
         bool overwriteExisting = false)
     {
         var expectedVersion = ReadPayloadVersion(stagingRoot);
-        Directory.CreateDirectory(installPath);
 
         var appsRoot = Path.Combine(installPath, "Apps");
         var instanceRoot = Path.Combine(appsRoot, "Instance", instanceName);
@@ -128,6 +128,7 @@ public sealed class OfflineFrameworkLoader
         var backups = new List<Action>();
         try
         {
+            Directory.CreateDirectory(installPath);
             var existingFramework = nugetsTarget;
             // A reinstall of the same version aborts unless overwriteExisting is set. The throw is
             // inside the try, so the staging folder is still removed.

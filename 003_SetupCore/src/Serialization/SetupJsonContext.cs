@@ -96,8 +96,8 @@ namespace Setup.Core.Serialization
                 AttributeProviderFactory = static () => typeof(global::Setup.Core.Install.InstallManifest).GetProperty("InstanceName", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(string), global::System.Type.EmptyTypes, modifiers: null),
             };
             properties[3] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<string?>(options, info3);
-            properties[3].IsGetNullable = false;
-            properties[3].IsSetNullable = false;
+            properties[3].IsGetNullable = true;
+            properties[3].IsSetNullable = true;
 
             var info4 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<string>
             {
@@ -429,8 +429,8 @@ namespace Setup.Core.Serialization
                 AttributeProviderFactory = static () => typeof(global::Setup.Core.Install.InstallManifest).GetProperty("Ports", global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.Instance, binder: null, typeof(global::Setup.Core.Install.InstallManifestPorts), global::System.Type.EmptyTypes, modifiers: null),
             };
             properties[20] = global::System.Text.Json.Serialization.Metadata.JsonMetadataServices.CreatePropertyInfo<global::Setup.Core.Install.InstallManifestPorts?>(options, info20);
-            properties[20].IsGetNullable = false;
-            properties[20].IsSetNullable = false;
+            properties[20].IsGetNullable = true;
+            properties[20].IsSetNullable = true;
 
             var info21 = new global::System.Text.Json.Serialization.Metadata.JsonPropertyInfoValues<global::Setup.Core.Install.InstallManifestPaths>
             {

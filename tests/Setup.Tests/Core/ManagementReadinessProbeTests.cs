@@ -25,13 +25,15 @@ public class ManagementReadinessProbeTests
         var serving = Task.Run(async () =>
         {
             var body = "<html><body>Application service pending" + new string(' ', 5000) + "</body></html>";
+            var reply = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}");
+            // The first answer breaks off halfway, as a restarting service's may.
+            var answered = 0;
             while (true)
             {
                 using var client = await listener.AcceptTcpClientAsync();
                 var stream = client.GetStream();
                 await stream.ReadAsync(new byte[4096]);
-                await stream.WriteAsync(Encoding.ASCII.GetBytes(
-                    $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
+                await stream.WriteAsync(answered++ == 0 ? reply.AsMemory(0, reply.Length / 2) : reply);
             }
         });
         try

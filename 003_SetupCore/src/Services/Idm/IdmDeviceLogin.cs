@@ -172,7 +172,9 @@ public sealed class IdmDeviceLogin
             return new IdmLoginResult(false, string.Empty, null, null,
                 "timed out waiting for approval; re-run to get a new code");
         }
-        catch (OperationCanceledException) { return new IdmLoginResult(false, string.Empty, null, null, "sign-in cancelled"); }
+        // Only the caller's token reads as a cancellation; the client's 30-second timeout is
+        // reported by the catch below with its own message.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return new IdmLoginResult(false, string.Empty, null, null, "sign-in cancelled"); }
         catch (Exception ex) { return new IdmLoginResult(false, string.Empty, null, null, ex.Message); }
     }
 
