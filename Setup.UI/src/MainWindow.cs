@@ -433,9 +433,9 @@ public sealed partial class MainWindow : Window
         // Live validation passes an accept-all MAIN probe and ignores the boolean result. Only the
         // errors for the requested fields, after the self-owned port exemption, are returned.
         RunCoreValidation(options, out var errors, MainWindow.DeferredMainProbe.Instance);
-        var errors2 = ExemptSelfOwnedPorts(errors, options);
+        var blocking = ExemptSelfOwnedPorts(errors, options);
         var wanted = fields.Select(Normalize).ToArray();
-        return errors2.Where(e => wanted.Contains(Normalize(e.Field))).ToList();
+        return blocking.Where(e => wanted.Contains(Normalize(e.Field))).ToList();
     }
 
     /// <summary>Install directory: blank ⇒ default path; existing dir accepted (no reject);
@@ -467,8 +467,7 @@ public sealed partial class MainWindow : Window
         }
         if (!_probedOk)
         {
-            var reason = _probedReason;
-            _installDirValidation.Text = reason;
+            _installDirValidation.Text = _probedReason;
             _installDir.BorderBrush = Avalonia.Media.Brushes.Red;
             return false;
         }
@@ -737,7 +736,7 @@ public sealed partial class MainWindow : Window
         var options = SnapshotOptions();
         if (!RegionalInstallDefaults.TryNormalize(
                 options.TimeZoneId, options.Locale, options.CountryCode, options.TemporalStorageMode,
-                out var storage, out var locale, out var country, out var storageMode, out var error))
+                out var timeZoneId, out var locale, out var country, out var storageMode, out var error))
         {
             _regionalValidation.Text = error;
             _status.Text = "Fix the regional settings before continuing.";
@@ -746,7 +745,7 @@ public sealed partial class MainWindow : Window
         }
 
         _regionalValidation.Text = string.Empty;
-        options.TimeZoneId = storage;
+        options.TimeZoneId = timeZoneId;
         options.Locale = locale;
         options.CountryCode = country;
         options.TemporalStorageMode = storageMode;
@@ -1159,7 +1158,7 @@ public sealed partial class MainWindow : Window
         // rather than the raw text.
         if (!RegionalInstallDefaults.TryNormalize(
                 options.TimeZoneId, options.Locale, options.CountryCode, options.TemporalStorageMode,
-                out var storage, out var locale, out var country, out var storageMode, out var regionalError))
+                out var timeZoneId, out var locale, out var country, out var storageMode, out var regionalError))
         {
             _regionalValidation.Text = regionalError;
             _status.Text = "Fix the regional settings before installing.";
@@ -1168,7 +1167,7 @@ public sealed partial class MainWindow : Window
         }
         _regionalValidation.Text = string.Empty;
         // The canonical regional values replace the raw text before they reach the orchestrator.
-        options.TimeZoneId = storage;
+        options.TimeZoneId = timeZoneId;
         options.Locale = locale;
         options.CountryCode = country;
         options.TemporalStorageMode = storageMode;
