@@ -702,7 +702,7 @@ namespace Setup.Platform
 		}
 
 	// A per-invocation wall-clock budget, so a single wedged child cannot hang the install forever.
-	private const int CommandTimeoutMs = 360000;
+	internal const int CommandTimeoutMs = 360000;
 
 	private static void RunOrThrow(
 		string file,

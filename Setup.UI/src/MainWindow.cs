@@ -803,10 +803,10 @@ public sealed partial class MainWindow : Window
         {
             if (!freeOrOwned)
             {
-                message.Text = port is < 1024 or > 65535 ? (error ?? "Invalid port") : "Port in use by another process";
+                message.Text = port is < PortUtil.MinPort or > PortUtil.MaxPort ? (error ?? "Invalid port") : "Port in use by another process";
                 return false;
             }
-            if (port is < 1024 or > 65535) { message.Text = error ?? "Invalid port"; return false; }
+            if (port is < PortUtil.MinPort or > PortUtil.MaxPort) { message.Text = error ?? "Invalid port"; return false; }
         }
         message.Text = PortUtil.IsPortInUse(port)
             ? "In use by this instance (freed on reinstall)"

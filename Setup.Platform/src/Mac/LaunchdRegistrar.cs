@@ -556,8 +556,7 @@ public sealed class LaunchdRegistrar
 
     private void RunOrThrow(string file, string[] args)
     {
-        // 360000 ms is six minutes.
-        var (exitCode, _, stdErr) = MacCommand.Run(file, args, 360000);
+        var (exitCode, _, stdErr) = MacCommand.Run(file, args, ServiceRegistrar.CommandTimeoutMs);
         Log($"[exec] {MacCommand.Describe(file, args)} -> exit={exitCode}" +
             $"{(string.IsNullOrWhiteSpace(stdErr) ? "" : " stderr=" + stdErr.Trim())}");
         if (exitCode != 0)
