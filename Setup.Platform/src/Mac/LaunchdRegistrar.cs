@@ -78,9 +78,9 @@ public sealed class LaunchdRegistrar
     /// </summary>
     public void Install(ServiceRegistrar.ServiceSpec spec)
     {
-        // This holds the full label, which also names the plist and the system target; RoleOf
-        // reduces it to the last segment only where the role matters.
-        var role = spec.Name;
+        // The full label also names the plist and the system target; RoleOf reduces it to the
+        // last segment only where the role matters.
+        var label = spec.Name;
         // Logs live under the working directory; without one this falls back to the binary's
         // own directory.
         string workingDir = string.IsNullOrWhiteSpace(spec.WorkingDirectory)
@@ -131,18 +131,18 @@ public sealed class LaunchdRegistrar
         // job is booted out or its plist replaced.
         var (dotnetHost, dllPath) = BuildProgramArguments(spec);
         var job = BuildJob(spec, dotnetHost, dllPath, groupName, logsDir);
-        Log($"[launchd] role={RoleOf(role)} label={role} ExitTimeOut={job.ExitTimeOut} " +
+        Log($"[launchd] role={RoleOf(label)} label={label} ExitTimeOut={job.ExitTimeOut} " +
             $"RunAtLoad={(job.RunAtLoad ? "true" : "false")} KeepAlive={LaunchdPlistWriter.DescribeKeepAlive(job.KeepAliveOnFailure)}");
 
         var content = LaunchdPlistWriter.BuildPlist(job);
-        var plistPath = LaunchdPaths.PlistPath(role);
+        var plistPath = LaunchdPaths.PlistPath(label);
 
         // A loaded job is booted out first, so that the bootstrap below loads the new definition
         // instead of running into the old one still loaded.
-        if (IsLoaded(role))
+        if (IsLoaded(label))
         {
-            Log($"[launchd] {role} is loaded — bootout before replacing its plist");
-            RunOrThrow("/bin/launchctl", new[] { "bootout", LaunchdPaths.SystemTarget(role) });
+            Log($"[launchd] {label} is loaded — bootout before replacing its plist");
+            RunOrThrow("/bin/launchctl", new[] { "bootout", LaunchdPaths.SystemTarget(label) });
         }
 
         // If this write throws after the bootout above, the previous job stays unloaded.
@@ -150,23 +150,23 @@ public sealed class LaunchdRegistrar
 
         // A component registered AutoStart=false must not start at install; since a
         // RunAtLoad=true job starts as soon as it is loaded, it is not loaded at all here.
-        if (!IsUpdateService(role) && !spec.AutoStart)
+        if (!IsUpdateService(label) && !spec.AutoStart)
         {
-            Log($"[svc] registered {role} (plist={plistPath}) — NOT loaded (AutoStart=false); Start() bootstraps it");
+            Log($"[svc] registered {label} (plist={plistPath}) — NOT loaded (AutoStart=false); Start() bootstraps it");
             return;
         }
 
-        Log($"[svc] bootstrap {role} — exec={dotnetHost} {dllPath} user={spec.User ?? "(root)"} " +
+        Log($"[svc] bootstrap {label} — exec={dotnetHost} {dllPath} user={spec.User ?? "(root)"} " +
             $"workingDir={spec.WorkingDirectory ?? "(none)"} ExitTimeOut={job.ExitTimeOut}s");
         RunOrThrow("/bin/launchctl", new[] { "bootstrap", "system", plistPath });
-        if (IsUpdateService(role))
+        if (IsUpdateService(label))
         {
-            Log($"[svc] registered {role} (plist={plistPath}) — loaded, NOT started " +
+            Log($"[svc] registered {label} (plist={plistPath}) — loaded, NOT started " +
                 $"(RunAtLoad=false; started on demand with kickstart -k)");
             return;
         }
 
-        Log($"[svc] started {role} (RunAtLoad=true)");
+        Log($"[svc] started {label} (RunAtLoad=true)");
     }
 
     /// <summary>
