@@ -129,19 +129,18 @@ public sealed class OfflineFrameworkLoader
         try
         {
             Directory.CreateDirectory(installPath);
-            var existingFramework = nugetsTarget;
             // A reinstall of the same version aborts unless overwriteExisting is set. The throw is
             // inside the try, so the staging folder is still removed.
-            if (currentVersion == expectedVersion && Directory.Exists(existingFramework))
+            if (currentVersion == expectedVersion && Directory.Exists(nugetsTarget))
             {
                 if (overwriteExisting)
                 {
                     progress?.Report("Removing existing framework " + expectedVersion + " for reinstall");
-                    Directory.Delete(existingFramework, recursive: true);
+                    Directory.Delete(nugetsTarget, recursive: true);
                 }
                 else
                 {
-                    throw new FrameworkAlreadyInstalledException(expectedVersion, existingFramework);
+                    throw new FrameworkAlreadyInstalledException(expectedVersion, nugetsTarget);
                 }
             }
 
