@@ -496,16 +496,14 @@ namespace Setup.Platform
 			return $"\"{binaryPath}\"";
 		}
 
-		// The probe each shape is judged on.
-		var appHostCandidate = binaryPath;
 		// A binary path that is not an executable is probed as its managed assembly by appending
 		// .dll, so /opt/app/host is tried as /opt/app/host.dll.
-		var dllCandidate = appHostCandidate + ".dll";
+		var dllCandidate = binaryPath + ".dll";
 			if (File.Exists(dllCandidate))
 			{
 				// The reason only records why the apphost was passed over, and the launch goes
 				// through the dotnet host either way.
-				var reason = File.Exists(appHostCandidate) ? "not-executable" : "missing";
+				var reason = File.Exists(binaryPath) ? "not-executable" : "missing";
 				var dotnetHost = ResolveDotnetHostOrThrow(role, dllCandidate, reason, by);
 				Log($"[execstart] role={role} shape=dotnet-dll path={dllCandidate} reason={reason} " +
 					$"host={dotnetHost} by={by}");
@@ -513,12 +511,12 @@ namespace Setup.Platform
 			}
 
 			// Neither shape is startable at the path(s) we know about. Say so loudly and DO NOT write the unit.
-			var appHostState = File.Exists(appHostCandidate) ? "present but not executable" : "absent";
-			Log($"[execstart] role={role} shape=none path={appHostCandidate} reason=no-runnable-shape" +
+			var appHostState = File.Exists(binaryPath) ? "present but not executable" : "absent";
+			Log($"[execstart] role={role} shape=none path={binaryPath} reason=no-runnable-shape" +
 				$" by={by} — apphost {appHostState}, managed assembly '{dllCandidate}' absent");
 			throw new InvalidOperationException(
 				$"Cannot build ExecStart for service '{role}': neither a runnable apphost nor a managed " +
-				$"assembly was found. Probed '{appHostCandidate}' ({appHostState}) and '{dllCandidate}' (absent), " +
+				$"assembly was found. Probed '{binaryPath}' ({appHostState}) and '{dllCandidate}' (absent), " +
 				$"as '{by}'. The unit is NOT written — a unit pointing at a non-startable path would " +
 				$"fail 203/EXEC at every boot while this install reported success. Re-extract the framework " +
 				$"category that owns this host, then re-run the registration.");
